@@ -120,5 +120,31 @@ namespace Stalker_Mod_Manager.Tests
                 Directory.Delete(root, true);
             }
         }
+
+        [Fact]
+        public void StreamReadsAndSeeksWithinTheStoredFile()
+        {
+            var db = new StalkerDB(Path.Combine(Data, "en"), "en");
+            using(StalkerDBStream stream = db.OpenRead(P(@"textures\ui\ui_icons.dds")))
+            {
+                var buffer = new byte[1000];
+                Assert.Equal(260, stream.Read(buffer, 0, buffer.Length));
+                Assert.Equal(0, stream.Read(buffer, 0, buffer.Length));
+
+                stream.Seek(-4, SeekOrigin.End);
+                Assert.Equal(4, stream.Read(buffer, 0, 10));
+                Assert.Equal(new byte[] { 252, 253, 254, 255 }, buffer.Take(4));
+
+                stream.Seek(4, SeekOrigin.Begin);
+                stream.Seek(2, SeekOrigin.Current);
+                Assert.Equal(6, stream.Position);
+                stream.Read(buffer, 0, 1);
+                Assert.Equal(2, buffer[0]);
+
+                stream.Position = 0;
+                stream.Read(buffer, 0, 4);
+                Assert.Equal("DDS ", Encoding.ASCII.GetString(buffer, 0, 4));
+            }
+        }
     }
 }

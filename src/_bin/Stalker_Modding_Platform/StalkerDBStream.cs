@@ -83,7 +83,7 @@ namespace Stalker_Mod_Manager
         {
             if (origin == System.IO.SeekOrigin.Begin) _position = offset;
             else if (origin == System.IO.SeekOrigin.Current) _position = _position + offset;
-            else if (origin == System.IO.SeekOrigin.End) _position = _length - offset;
+            else if (origin == System.IO.SeekOrigin.End) _position = _length + offset;
             else throw new Nemerle.Core.MatchFailureException();
 
             if (_position < 0) _position = 0;
