@@ -215,13 +215,19 @@ namespace Stalker_Mod_Manager
                 prnt[i] = prnt[i + 1] = j;
             }
             freq[T] = 0xFFFF;
-            prnt[R] = 0;
 
             long size = BitConverter.ToUInt32(data, 0);
             var output = new MemoryStream();
             var text = new byte[N];
             for(int i = 0; i < N; i++) text[i] = 0x20;
             int r = N - F;
+
+            void Put(byte b)
+            {
+                output.WriteByte(b);
+                text[r] = b;
+                r = (r + 1) & (N - 1);
+            }
 
             while(output.Length < size)
             {
@@ -232,9 +238,7 @@ namespace Stalker_Mod_Manager
 
                 if(c < 256)
                 {
-                    output.WriteByte((byte)c);
-                    text[r++] = (byte)c;
-                    r &= N - 1;
+                    Put((byte)c);
                     continue;
                 }
 
@@ -244,13 +248,7 @@ namespace Stalker_Mod_Manager
                 for(int n = DLen[position] - 2; n > 0; n--) position = (position << 1) + GetBit();
 
                 int start = (r - (upper | (position & 0x3F)) - 1) & (N - 1);
-                for(int k = 0; k < c - 253; k++)
-                {
-                    byte b = text[(start + k) & (N - 1)];
-                    output.WriteByte(b);
-                    text[r++] = b;
-                    r &= N - 1;
-                }
+                for(int k = 0; k < c - 253; k++) Put(text[(start + k) & (N - 1)]);
             }
 
             return output.ToArray();
