@@ -20,7 +20,7 @@ namespace Stalker_Mod_Manager
             _position = 0;
 
             _in = File.OpenRead(filePath);
-            _in.Seek(offset, System.IO.SeekOrigin.Begin);
+            _in.Seek(offset, SeekOrigin.Begin);
         }
 
         public override int Read(byte[] buffer, int offset, int count)
@@ -39,7 +39,7 @@ namespace Stalker_Mod_Manager
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            throw new System.NotSupportedException("Writing is not supported.");
+            throw new NotSupportedException("Writing is not supported.");
         }
 
         public override bool CanRead
@@ -64,7 +64,7 @@ namespace Stalker_Mod_Manager
 
         public override long Length
         {
-            get { return this._length; }
+            get { return _length; }
         }
 
         public override long Position
@@ -79,28 +79,28 @@ namespace Stalker_Mod_Manager
             }
         }
 
-        public override long Seek(long offset, System.IO.SeekOrigin origin)
+        public override long Seek(long offset, SeekOrigin origin)
         {
-            if (origin == System.IO.SeekOrigin.Begin) _position = offset;
-            else if (origin == System.IO.SeekOrigin.Current) _position = _position + offset;
-            else if (origin == System.IO.SeekOrigin.End) _position = _length + offset;
+            if (origin == SeekOrigin.Begin) _position = offset;
+            else if (origin == SeekOrigin.Current) _position = _position + offset;
+            else if (origin == SeekOrigin.End) _position = _length + offset;
             else throw new Nemerle.Core.MatchFailureException();
 
             if (_position < 0) _position = 0;
             if (_position > _length) _position = _length;
-            _in.Seek(_offset + this._position, System.IO.SeekOrigin.Begin);
+            _in.Seek(_offset + _position, SeekOrigin.Begin);
 
             return _position;
         }
 
         public override void SetLength(long value)
         {
-            throw new System.NotSupportedException("Writing is not supported.");
+            throw new NotSupportedException("Writing is not supported.");
         }
 
         protected override void Dispose(bool disposing)
         {
-            this._in.Dispose();
+            _in.Dispose();
         }
     }
 }
